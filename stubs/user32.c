@@ -36,6 +36,7 @@ static Display *open_display(void)
     return XOpenDisplay(NULL);
 }
 
+/* Returns the shared display, locked: the caller unlocks it. */
 static Display *display(void)
 {
     pthread_mutex_lock(&lock);
@@ -110,7 +111,7 @@ int SetWindowTextW(void *window, uint16_t *text)
     size_t units = 0;
     while (text[units]) units++;
     size_t left = units * 2;
-    char utf8[units * 3];
+    char utf8[units * 3 + 1];
     int length = convert("UTF-8", "UTF-16LE", (char *)text, &left, utf8, sizeof utf8);
     Display *d = display();
     Atom type = XInternAtom(d, "UTF8_STRING", False);
