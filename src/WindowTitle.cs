@@ -73,7 +73,11 @@ internal static class WindowTitle
         {
             // GetProcessById throws once the process is gone, which is treated as the game
             // closing.
-            try { if (System.Diagnostics.Process.GetProcessById((int)gamePid).HasExited) { Application.Exit(); return; } }
+            try
+            {
+                using (System.Diagnostics.Process game = System.Diagnostics.Process.GetProcessById((int)gamePid))
+                    if (game.HasExited) { Application.Exit(); return; }
+            }
             catch { Application.Exit(); return; }
         }
         else if ((DateTime.UtcNow - started).TotalSeconds > 120) { Application.Exit(); return; }
