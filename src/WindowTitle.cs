@@ -107,11 +107,11 @@ internal static class WindowTitle
                 // Slower polling after the hook is installed. The timer still reapplies the
                 // caption and watches for exit.
                 timer.Interval = 3000;
-                callback = (h, type, current, o, c, thread, time) =>
+                callback = (h, type, current, objectId, child, thread, time) =>
                 {
                     // Object 0 and child 0 limit this to the window's own caption, not its child
                     // objects.
-                    if (current == gameWindow && o == 0 && c == 0) Rename(current);
+                    if (current == gameWindow && objectId == 0 && child == 0) Rename(current);
                 };
                 // Reapply immediately after the game or its overlays set the caption.
                 hook = SetWinEventHook(0x800C, 0x800C, IntPtr.Zero, callback, gamePid, 0, 0);
