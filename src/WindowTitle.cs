@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -75,7 +76,7 @@ internal static class WindowTitle
             // closing.
             try
             {
-                using (System.Diagnostics.Process game = System.Diagnostics.Process.GetProcessById((int)gamePid))
+                using (Process game = Process.GetProcessById((int)gamePid))
                     if (game.HasExited) { Application.Exit(); return; }
             }
             catch { Application.Exit(); return; }
